@@ -5,11 +5,8 @@ using System.Windows.Forms;
 using MailBee;
 using MailBee.Mime;
 using MailBee.SmtpMail;
-using MailBee.AntiSpam;
 using MailBee.Security;
 using MailBee.Proxy;
-using MailBee.Pop3Mail;
-using MailBee.ImapMail;
 
 namespace MelraRo
 {
