@@ -8,4 +8,4 @@ export SMTP_DIR=$(mktemp -d)/mail SMTP_PORT=$(python3 -c 'import socket; s = soc
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:$SMTP_PORT -c aiosmtpd.handlers.Mailbox $SMTP_DIR &
 trap "kill $!" EXIT
 for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/$SMTP_PORT) 2>/dev/null && break; sleep 0.2; done
-xvfb-run -a mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/bin/Debug/net48/Tests.dll
+xvfb-run -a mono ${NUGET_PACKAGES:-~/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/bin/Debug/net48/Tests.dll
