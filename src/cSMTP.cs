@@ -193,17 +193,17 @@ namespace MelraRo
             if (CcEmail != "") { Msg.Cc.Add(CcEmail, CcName); }
             Msg.Subject = Subject;
             Msg.BodyPlainText = BodyPlainText;
-            //Attachments
-            if (AttFiles != null && AttFiles.Length > 0)
-            {
-                // Each entry is a file path handed to the attachment collection as given.
-                foreach (string s in AttFiles)
-                {
-                    Msg.Attachments.Add(s);
-                }
-            }
             try
             {
+                //Attachments
+                if (AttFiles != null && AttFiles.Length > 0)
+                {
+                    // Each entry is a file path handed to the attachment collection as given.
+                    foreach (string s in AttFiles)
+                    {
+                        Msg.Attachments.Add(s);
+                    }
+                }
                 SendMailMessage(Msg);
             } catch(Exception Ex) {
                 return (Ex.GetType().Name) + " : " + Ex.Message;
@@ -230,16 +230,16 @@ namespace MelraRo
             // Derives the plain-text alternative from the HTML body, so it must come after
             // BodyHtmlText is set.
             Msg.MakePlainBodyFromHtmlBody();
-            //Attachments
-            if (AttFiles != null && AttFiles.Length > 0)
-            {
-                foreach (string s in AttFiles)
-                {
-                    Msg.Attachments.Add(s);
-                }
-            }
             try
             {
+                //Attachments
+                if (AttFiles != null && AttFiles.Length > 0)
+                {
+                    foreach (string s in AttFiles)
+                    {
+                        Msg.Attachments.Add(s);
+                    }
+                }
                 SendMailMessage(Msg);
             }
             catch (Exception Ex)

@@ -26,7 +26,7 @@ public class HelperTests
     private static MimeMessage[] Received(string subject) =>
         Directory.GetFiles(Environment.GetEnvironmentVariable("SMTP_DIR") + "/new").Select(f => MimeMessage.Load(f)).Where(m => m.Subject == subject).ToArray();
 
-    private static string Plain(cSMTP smtp) => smtp.QuickSendPlainEmail(A, "Ann", B, "Bob", "S", "Body");
+    private static string Plain(cSMTP smtp, params string[] files) => smtp.QuickSendPlainEmail(A, "Ann", B, "Bob", "S", "Body", files);
 
     [Fact]
     public void SendMailMessageDeliversWithProgressToHundred()
@@ -49,7 +49,7 @@ public class HelperTests
         Assert.True(Smtp().TestSendEmail(A, "A", B, "B", subject, "Body"));
         Assert.True(Smtp().TestSendEmail(A, "A", B, "B", C, "C", subject, "Body"));
         Assert.Empty(Received(subject));
-        // aiosmtpd refuses the malformed address: false only when the sender or every recipient is refused.
+        // aiosmtpd refuses the malformed address; false when it is the sender or every recipient.
         Assert.True(Smtp().TestSendEmail(A, "A", "bad@x@y", "B", C, "C", "S", "Body"));
         Assert.False(Smtp().TestSendEmail(A, "A", "bad@x@y", "B", "S", "Body"));
         Assert.False(Smtp().TestSendEmail("bad@x@y", "A", B, "B", "S", "Body"));
@@ -67,6 +67,7 @@ public class HelperTests
         Assert.Equal("Plain body", got.TextBody.Trim());
         Assert.Equal("one.txt=first two.txt=second", string.Join(" ", got.Attachments.Select(a => a.ContentDisposition.FileName + "=" + ((TextPart)a).Text)));
         Assert.StartsWith("SocketException : ", Plain(Smtp(ClosedPort)));
+        Assert.StartsWith("FileNotFoundException", Plain(Smtp(), subject));
     }
 
     [Fact]

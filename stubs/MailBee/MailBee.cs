@@ -60,7 +60,7 @@ namespace MailBee.Mime
         public EmailAddress From;
         public EmailAddressCollection To = new EmailAddressCollection(), Cc = new EmailAddressCollection();
         public string Subject = "", BodyPlainText = "", BodyHtmlText = "";
-        public List<string> Attachments = new List<string>();
+        public AttachmentCollection Attachments = new AttachmentCollection();
 
         // The text of the HTML body, with line breaks at <br> and at the ends of blocks.
         public void MakePlainBodyFromHtmlBody()
@@ -78,7 +78,7 @@ namespace MailBee.Mime
             BodyBuilder body = new BodyBuilder();
             if (BodyPlainText != "") { body.TextBody = BodyPlainText; }
             if (BodyHtmlText != "") { body.HtmlBody = BodyHtmlText; }
-            foreach (string path in Attachments) { body.Attachments.Add(path); }
+            foreach (MimeEntity part in Attachments) { body.Attachments.Add(part); }
             mime.Body = body.ToMessageBody();
             return mime;
         }
