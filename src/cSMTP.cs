@@ -118,7 +118,7 @@ namespace MelraRo
         {
             if (OnSendProgress != null)
             {
-                float pct = (float)e.TotalBytesSent / (float)e.DataTotalLength * 100;
+                float pct = (float)e.TotalBytesSent / e.DataTotalLength * 100;
                 OnSendProgress(this, Math.Min((int)pct, 100));
             }
         }
