@@ -52,9 +52,8 @@ namespace MelraRo
                 // Names run 0.msg, 1.msg, and so on, so an earlier drop into the same folder is
                 // overwritten.
                 string fullfilepath = Path.Combine(Folder, i.ToString() + ".msg");
-                MemoryStream ms = filecontent[i];
 
-                File.WriteAllBytes(fullfilepath, ms.ToArray());
+                File.WriteAllBytes(fullfilepath, filecontent[i].ToArray());
                 msgfilenames.Add(fullfilepath);
             }
             return msgfilenames;
